@@ -1,0 +1,13 @@
+// Stand-in for HarmonyX's Harmony.PatchAll(Type), the overload BepInEx's Harmony has and Lib.Harmony lacks.
+using System;
+
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        public static void PatchAll(this Harmony harmony, Type type)
+        {
+            harmony.CreateClassProcessor(type).Patch();
+        }
+    }
+}

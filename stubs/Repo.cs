@@ -172,7 +172,7 @@ public class LevelGenerator : MonoBehaviour
         }
     }
 
-    // The game's own pick: each list's rooms in turn.
+    // The game's own pick: the three lists' rooms in turn, one count for the whole run, so runs repeat.
     private PrefabRef PickModule(List<PrefabRef> list1, List<PrefabRef> list2, List<PrefabRef> list3)
     {
         List<PrefabRef> all = new List<PrefabRef>[] { list1, list2, list3 }.Where(list => list != null)

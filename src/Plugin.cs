@@ -351,9 +351,9 @@ namespace AlwaysCubeRoom
             Cube.PlacedThisLevel = false;
             Cube.LoggedMissingThisLevel = false;
             Cube.PrankSwaps = 0;
-            string layout = LevelGenerator.Instance != null && LevelGenerator.Instance.Level != null
+            string levelName = LevelGenerator.Instance != null && LevelGenerator.Instance.Level != null
                 ? LevelGenerator.Instance.Level.name : "?";
-            Plugin.Log.LogInfo("Spawning valuables as host for level: " + layout);
+            Plugin.Log.LogInfo("Spawning valuables as host for level: " + levelName);
         }
 
         [HarmonyPatch(typeof(ValuableDirector), "SpawnValuable")]

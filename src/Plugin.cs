@@ -385,10 +385,10 @@ namespace AlwaysCubeRoom
             }
 
             ValuableVolume.Type vt = __1.VolumeType;
-            bool besttier = vt == ValuableVolume.Type.Big;
-            if (!besttier && Plugin.AllowLargeVolumeFallback.Value && Cube.BigVolumeCount(__instance) == 0)
-                besttier = vt == ValuableVolume.Type.Wide || vt == ValuableVolume.Type.VeryTall;
-            if (!besttier) return;
+            bool bestTier = vt == ValuableVolume.Type.Big;
+            if (!bestTier && Plugin.AllowLargeVolumeFallback.Value && Cube.BigVolumeCount(__instance) == 0)
+                bestTier = vt == ValuableVolume.Type.Wide || vt == ValuableVolume.Type.VeryTall;
+            if (!bestTier) return;
 
             if (Cube.IsCube(__0))
                 Plugin.Log.LogInfo("The game picked the Cube of Knowledge on its own this time.");
